@@ -99,8 +99,13 @@ internal sealed partial class CoursePair
             .Select(t => seconds - (int)TimeSpan.ParseExact(t, @"hh\:mm", CultureInfo.InvariantCulture).TotalSeconds)
             .Distinct().OrderBy(x => Math.Abs(x)).ToArray();
     }
-    public CourseTable.Day At(DateTime now, int bellSeconds, int selected)
-        => At(now, bellSeconds, selected, false);
+    public CourseTable.Day At(DateTime now, int bellSeconds, int selected, bool skipReading = false) {
+        // Selected 1 picks the second class, as in BellDeltas; the table's own offset is replaced.
+        var table = selected == 1 ? second : first;
+        table.bellSeconds = bellSeconds;
+        var day = table.At(now, skipReading); day.ClassName = names[selected == 1 ? 1 : 0];
+        return day;
+    }
 }
 /// <summary>
 /// Filled by JavaScriptSerializer, so public fields and properties map to JSON keys and these

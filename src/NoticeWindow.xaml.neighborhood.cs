@@ -456,7 +456,7 @@ public partial class NoticeWindow
         var loaded = Notice.Images![index]; photos[index] = loaded; spreads[index][0] = loaded;
         if (index == Page && IsLoaded) ShowPage();
         if (AlbumPicker.Visibility == Visibility.Visible && index < Thumbs.Children.Count)
-                if (Thumbs.Children[index] is Button { Content: Grid { Children: [Image image, ..] } })
+                if (Thumbs.Children[index] is Button { Content: Grid { Children: { Count: > 0 } children } } && children[0] is Image image)
                         image.Source = loaded;
         }
         /// <summary>
