@@ -86,6 +86,33 @@ public class NoticeClientTests
     }
 
     [Fact]
+    public void ActiveNoticesAreReconciledAndARecallIsRaised()
+    {
+        AppConfig config;
+        using (Server(out config))
+        {
+            string id = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                Post(config, "/admin/notice", "{\"type\":\"text\",\"text\":\"明早升旗\"}"))["id"].ToString();
+            var client = new NoticeClient(config, null);
+            var active = new TaskCompletionSource<HashSet<long>>();
+            var recalled = new TaskCompletionSource<long>();
+            client.Reconcile += (ids, keep) => { if (keep) active.TrySetResult(ids); };
+            client.Recalled += n => recalled.TrySetResult(n);
+            // Under Mono the notice itself fails to build once and the client reconnects, skipping
+            // it; the recall is posted once the client has stayed connected for a while.
+            string last = null;
+            var since = DateTime.UtcNow;
+            client.StatusChanged += text => { last = text; since = DateTime.UtcNow; };
+            client.Start();
+            Assert.Contains(long.Parse(id), Wait(active));
+            for (int i = 0; i < 100 && (last != "已连接" || DateTime.UtcNow - since < TimeSpan.FromSeconds(1.5)); i++) Thread.Sleep(200);
+            Post(config, "/admin/recall?id=" + id, "");
+            Assert.Equal(long.Parse(id), Wait(recalled));
+            client.Stop();
+        }
+    }
+
+    [Fact]
     public void PairingRequestsRenewTheCodeAndClearBindings()
     {
         AppConfig config;
