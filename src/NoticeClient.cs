@@ -282,7 +282,8 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// The settings the server shows for the device, sent on connect and by ReportState.
+        /// The settings the server shows for the device, sent on connect and by ReportState, with the
+        /// hash of the running build as the updater computes it.
         /// </summary>
         Dictionary<string, object> State()
         {
@@ -292,6 +293,7 @@ namespace ScreenNotice
             return new Dictionary<string, object>
             {
                 { "name", config.DisplayName }, { "version", AutoUpdater.Current }, { "voices", voices },
+                { "sha256", AutoUpdater.Sha256File(System.Reflection.Assembly.GetExecutingAssembly().Location) },
                 { "tts", config.TtsEnabled }, { "volume", config.Volume }, { "monitor", config.Monitor },
                 { "quietStart", config.QuietStart }, { "quietEnd", config.QuietEnd }, { "classMode", config.ClassMode }
             };

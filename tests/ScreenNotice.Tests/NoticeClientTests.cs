@@ -125,6 +125,11 @@ public class NoticeClientTests
             client.PairSettings += (on, until) => { if (on) approval.TrySetResult(on); };
             client.RefreshPairCode(ok => renewed.TrySetResult(ok));
             Assert.True(Wait(renewed));
+            var matrix = new TaskCompletionSource<string[]>();
+            client.LoadPairMatrix(rows => matrix.TrySetResult(rows));
+            string[] qr = Wait(matrix);
+            Assert.All(qr, row => Assert.Equal(qr.Length, row.Length));
+            Assert.StartsWith("11111110", qr[0]);
             var cleared = new TaskCompletionSource<int>();
             client.ClearBindings((removed, code) => cleared.TrySetResult(removed));
             Assert.Equal(1, Wait(cleared));
