@@ -11,7 +11,7 @@ using Xunit;
 public class StorageTests
 {
     [Fact]
-    public void StorageOnDriveHoldsDataAndInstalledCopy()
+    public void StartOnDriveKeepsDataIdentityAndInstalledCopy()
     {
         string drive = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(drive);
@@ -22,10 +22,14 @@ public class StorageTests
         string folder = Path.Combine(drive, ".ScreenNotice");
         Assert.True(PersistentStorage.Active);
         Assert.Equal(folder, AppConfig.DataDir);
-        File.WriteAllText(Path.Combine(folder, "state.json"), "{}");
+        string id = AppConfig.Load().DeviceId;
         PersistentStorage.Complete(exe);
         Assert.True(File.Exists(Path.Combine(folder, "identity.ready")));
         Assert.Equal("program", File.ReadAllText(PersistentStorage.InstalledExe));
+        Assert.Equal(id, AppConfig.Load().DeviceId);
+        // Once the identity is marked ready, a lost state.json is an error, not a new device.
+        File.Delete(Path.Combine(folder, "state.json"));
+        Assert.Throws<InvalidDataException>(() => AppConfig.Load());
     }
 
     [Fact]
