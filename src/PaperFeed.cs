@@ -103,9 +103,10 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// Reads records until (0, 0) with QuestionBank's limits, numbers 1 to count. Strips of one
-        /// number are kept until a record of another number or its answer follows, then the stem is
-        /// handed on; the first stem turns the notice into the paper and makes the feed ready.
+        /// Reads records until (0, 0) with QuestionBank's limits (at most 300 question strips),
+        /// numbers 1 to count. Strips of one number are kept until a record of another number or
+        /// its answer follows; Loading then names that record's question before the stem is handed
+        /// on, and the first stem turns the notice into the paper and makes the feed ready.
         /// Throws when the stream breaks a limit, ends early or misses a question.
         /// </summary>
         public void Read(BinaryReader reader, int count)
@@ -113,7 +114,7 @@ namespace ScreenNotice
             if (count < 1 || count > 100) throw new InvalidDataException();
             var stems = new BitmapSource[count][];
             var strips = new List<BitmapSource>();
-            int current = 0, total = 0, records = 0;
+            int current = 0, total = 0, records = 0, pieces = 0;
             while (true)
             {
                 int number = reader.ReadInt32();
@@ -122,12 +123,12 @@ namespace ScreenNotice
                 bool answer = number < 0;
                 if (answer) number = -number;
                 if (number < 1 || number > count || size < 1 || size > 5000000 ||
-                    (total += size) > 64000000 || ++records > 600 ||
+                    (total += size) > 64000000 || ++records > 600 || (!answer && ++pieces > 300) ||
                     (answer ? number != current : number < current || stems[number - 1] != null))
                     throw new InvalidDataException();
+                Post(() => Loading = number);
                 if (number != current || answer) Publish(stems, strips, current);
                 current = number;
-                Post(() => Loading = number);
                 BitmapSource image = QuestionBank.ReadStrip(reader, size);
                 if (cancelled) throw new OperationCanceledException();
                 if (!answer) { strips.Add(image); continue; }

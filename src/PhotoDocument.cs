@@ -4,6 +4,7 @@
  * stroke set, keeps the old one for undo and bumps Version so InkIndex knows to rebuild.
  */
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Ink;
@@ -86,10 +87,12 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// Makes strokes the ink, keeping the old set for undo and dropping the redo steps.
+        /// Makes strokes the ink, keeping the old set for undo and dropping the redo steps. The
+        /// strokes the page already holds, in the same order, change nothing.
         /// </summary>
         internal void Commit(StrokeCollection strokes)
         {
+            if (strokes.SequenceEqual(Ink)) return;
             undo.Push(Ink);
             redo.Clear();
             Ink = strokes;
