@@ -385,7 +385,7 @@ namespace ScreenNotice
         {
             try
             {
-                byte[] png = Download(config.ServerUrl + "/api/device/robot-qr?deviceId=" + Uri.EscapeDataString(config.DeviceId), 4 * 1024 * 1024);
+                byte[] png = Download(config.ServerUrl + "/api/device/robot-qr", 4 * 1024 * 1024);
                 var image = BitmapFrame.Create(new MemoryStream(png), BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
                 image.Freeze();
                 return image;
@@ -582,11 +582,15 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// Reads a GET body of at most limit bytes.
+        /// Reads a GET body of at most limit bytes, identifying the device in headers as PaperFeed
+        /// does.
         /// </summary>
-        static byte[] Download(string url, int limit)
+        byte[] Download(string url, int limit)
         {
             var request = Open(url, 30000);
+            request.Headers["X-Device-Id"] = config.DeviceId ?? "";
+            request.Headers["X-Device-Key"] = config.DeviceKey ?? "";
+            request.Headers["X-Device-Proof"] = config.DeviceProof ?? "";
             using (var response = request.GetResponse())
             using (var input = response.GetResponseStream())
             using (var output = new MemoryStream())

@@ -7,6 +7,7 @@
  * error, so the tests wait for the status they expect rather than take the first one.
  */
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -113,7 +114,7 @@ public class NoticeClientTests
     }
 
     [Fact]
-    public void PairingRequestsRenewTheCodeAndClearBindings()
+    public void PairingRequestsRenewTheCodeClearBindingsAndAskApproval()
     {
         AppConfig config;
         using (Server(out config))
@@ -121,8 +122,10 @@ public class NoticeClientTests
             Post(config, "/admin/bind?name=a", "");
             var client = Connected(config);
             var renewed = new TaskCompletionSource<bool>();
-            var approval = new TaskCompletionSource<bool>();
-            client.PairSettings += (on, until) => { if (on) approval.TrySetResult(on); };
+            var approval = new TaskCompletionSource<long>();
+            var codes = new List<string>();
+            client.PairCodeReceived += c => codes.Add(c);
+            client.PairSettings += (on, until) => { if (on) approval.TrySetResult(until); };
             client.RefreshPairCode(ok => renewed.TrySetResult(ok));
             Assert.True(Wait(renewed));
             var matrix = new TaskCompletionSource<string[]>();
@@ -130,11 +133,25 @@ public class NoticeClientTests
             string[] qr = Wait(matrix);
             Assert.All(qr, row => Assert.Equal(qr.Length, row.Length));
             Assert.StartsWith("11111110", qr[0]);
-            var cleared = new TaskCompletionSource<int>();
-            client.ClearBindings((removed, code) => cleared.TrySetResult(removed));
-            Assert.Equal(1, Wait(cleared));
+            var cleared = new TaskCompletionSource<string>();
+            client.ClearBindings((removed, code) => cleared.TrySetResult(removed + " " + code));
+            // The code does not expire, so App says it stays, and unbinding keeps it.
+            Assert.Equal("1 " + codes[codes.Count - 1], Wait(cleared));
             client.Report(new Dictionary<string, object> { { "approval", true } });
-            Assert.True(Wait(approval));
+            Assert.Equal(9007199254740991L, Wait(approval));
+            // With approval on, a binding waits for the device's answer: refused, then accepted.
+            var asked = new BlockingCollection<RemoteCommand>();
+            var bound = new TaskCompletionSource<int>();
+            client.CommandReceived += c => asked.Add(c);
+            client.BoundCountChanged += n => { if (n > 0) bound.TrySetResult(n); };
+            foreach (string name in new[] { "b", "c" })
+            {
+                Post(config, "/admin/bind?name=" + name, "");
+                Assert.True(asked.TryTake(out RemoteCommand request, 20000));
+                Assert.Equal("approve " + name, request.Action + " " + request.StrArg2);
+                client.Report(new Dictionary<string, object> { { "requestId", request.StrArg }, { "accept", name == "c" } });
+            }
+            Assert.Equal(1, Wait(bound));
             client.Stop();
         }
     }
@@ -152,27 +169,42 @@ public class NoticeClientTests
     }
 
     [Fact]
-    public void ConfirmationReachesTheServerAndShowsInHistory()
+    public void ReceiptsShowInHistoryAndAClosedNoticeIsNotSentAgain()
     {
         AppConfig config;
         using (Server(out config))
         {
-            string id = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
-                Post(config, "/admin/notice", "{\"type\":\"text\",\"text\":\"放学后开会\"}"))["id"].ToString();
-            Post(config, "/api/device/connect", "{\"deviceId\":\"" + config.DeviceId + "\",\"key\":\"key\"}");
+            Func<string, string> notice = body => new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                Post(config, "/admin/notice", body))["id"].ToString();
+            string id = notice("{\"type\":\"text\",\"text\":\"放学后开会\"}"), voice = notice("{\"type\":\"voice\"}");
+            string connect = "{\"deviceId\":\"" + config.DeviceId + "\",\"key\":\"key\"}";
+            Post(config, "/api/device/connect", connect);
             var client = new NoticeClient(config, null);
-            client.Confirm(long.Parse(id));
-            string status = null;
-            for (int i = 0; i < 40 && status != "confirmed"; i++)
+            // The row of a notice once it shows the expected status, or after ten seconds.
+            Func<string, string, Dictionary<string, object>> row = (wanted, expected) =>
             {
-                var rows = new TaskCompletionSource<Dictionary<string, object>[]>();
-                client.History(r => rows.TrySetResult(r));
-                var row = Wait(rows)[0];
-                Assert.Equal("放学后开会", row["text"]);
-                status = (string)row["status"];
-                if (status != "confirmed") Thread.Sleep(250);
-            }
-            Assert.Equal("confirmed", status);
+                for (int i = 0; ; i++)
+                {
+                    var rows = new TaskCompletionSource<Dictionary<string, object>[]>();
+                    client.History(r => rows.TrySetResult(r));
+                    var found = Array.Find(Wait(rows), r => r["id"].ToString() == wanted);
+                    if (i == 40 || (string)found["status"] == expected) return found;
+                    Thread.Sleep(250);
+                }
+            };
+            // An ack alone leaves the status; the row of a notice without text still has its keys.
+            Post(config, "/api/ack", "{\"messageId\":" + voice + ",\"deviceId\":\"" + config.DeviceId + "\",\"key\":\"key\"}");
+            var unread = row(voice, "pending");
+            Assert.Equal("pending voice  ", unread["status"] + " " + unread["type"] + " " + unread["text"] + " " + unread["audioUrl"]);
+            client.Confirm(long.Parse(id));
+            client.Delivery(long.Parse(voice), "defer");
+            var confirmed = row(id, "confirmed");
+            Assert.Equal("放学后开会 confirmed", confirmed["text"] + " " + confirmed["status"]);
+            Assert.Equal("deferred", row(voice, "deferred")["status"]);
+            // After a restart the confirmed notice is neither active nor sent again.
+            var reply = new JavaScriptSerializer().Serialize(new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                Post(config, "/api/device/connect", connect))["active"]);
+            Assert.Equal("[" + voice + "]", reply);
             client.Stop();
         }
     }
