@@ -399,10 +399,11 @@ namespace ScreenNotice
             SyncMonitorChecks();
             var devSettings = new TrayMenu.Item("设置", "\uE713");
             var refresh = new TrayMenu.Item("刷新连接码", "\uE72C", (s, a) => ConfirmRefreshCode());
+            var checkUpdate = new TrayMenu.Item("检查更新", "\uE777", (s, a) => RunAutoUpdate(true));
             var separator = new System.Windows.Forms.ToolStripSeparator();
             var operationsItem = OperationsItem();
             var revokeInspection = new TrayMenu.Item("撤销屏幕巡检授权", "\uE72E", (s, e) => RevokeInspection());
-            devSettings.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _autoStartItem, menuMonitor, new TrayMenu.Item("课表设置", "\uE787", (s, e) => _courses.Settings()), separator, refresh, operationsItem, revokeInspection, _clearBindingsItem });
+            devSettings.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _autoStartItem, menuMonitor, new TrayMenu.Item("课表设置", "\uE787", (s, e) => _courses.Settings()), separator, refresh, checkUpdate, operationsItem, revokeInspection, _clearBindingsItem });
             // Re-evaluated on each opening: the health setting is re-read from disk, consent is
             // re-read from the consent file, and the screen chooser appears only when more than
             // one screen exists.

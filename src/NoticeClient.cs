@@ -1,7 +1,8 @@
 /*
  * The device's connection to the notice server. Start runs one background loop that registers the
  * device at /api/device/connect and then long-polls /api/device/poll, raising each pushed notice,
- * recall, command, timetable and pairing change as an event on that thread; after a drop it reports
+ * recall, command, timetable and pairing change as an event on that thread (a voice preview the
+ * server asks for is rendered and uploaded); after a drop it reports
  * "未连接…" and reconnects with a growing delay. Requests that take a callback run on pool threads
  * and call it once, also on failure. Receipts go through ReceiptQueue, so they survive restarts.
  * Device operations (health) are switched by a small JSON file in the data folder; while on, a
@@ -178,6 +179,9 @@ namespace ScreenNotice
                     case "pair":
                         Pair(item);
                         break;
+                    case "preview":
+                        Preview(item);
+                        break;
                 }
             }
         }
@@ -197,6 +201,23 @@ namespace ScreenNotice
             if (values.ContainsKey("boundCount")) BoundCountChanged?.Invoke(Get(values, "boundCount", 0));
             if (values.ContainsKey("approval"))
                 PairSettings?.Invoke(Get(values, "approval", false), Get(values, "codeUntil", StableUntil));
+        }
+
+        /// <summary>
+        /// Renders the voice sample the server asked for (requestId, voice id and rate) through
+        /// the speaker and uploads the WAV as a data URL, or the error when it can't be rendered.
+        /// </summary>
+        async void Preview(Dictionary<string, object> request)
+        {
+            var body = new Dictionary<string, object> { { "requestId", Get<string>(request, "requestId", null) } };
+            try
+            {
+                using (var timeout = new CancellationTokenSource(30000))
+                    body["audio"] = "data:audio/wav;base64," + Convert.ToBase64String(await speaker.Preview(
+                        Get<string>(request, "voice", null), Get(request, "rate", 1.0), timeout.Token).ConfigureAwait(false));
+            }
+            catch (Exception e) { body["error"] = "试听生成失败：" + e.GetType().Name; }
+            Send("preview", body);
         }
 
         static RemoteCommand Command(Dictionary<string, object> values)
@@ -353,29 +374,15 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// The QR modules of the web pairing link for the current code, one string of '0'/'1' per
-        /// row without the quiet zone; null when there is no code or the code can't be made.
+        /// The QR modules of the web pairing link for the current code, as the server makes them:
+        /// one string of '0'/'1' per row without the quiet zone; null when there is no code or the
+        /// rows could not be loaded.
         /// </summary>
         public void LoadPairMatrix(Action<string[]> done)
         {
-            string code = pairCode;
-            ThreadPool.QueueUserWorkItem(_ =>
-            {
-                string[] rows = null;
-                try
-                {
-                    if (!string.IsNullOrEmpty(code))
-                        using (var generator = new QRCoder.QRCodeGenerator())
-                        using (var data = generator.CreateQrCode(config.ServerUrl + "/pair?code=" + Uri.EscapeDataString(code), QRCoder.QRCodeGenerator.ECCLevel.M))
-                        {
-                            int size = data.ModuleMatrix.Count - 8;
-                            rows = Enumerable.Range(4, size).Select(r => new string(Enumerable.Range(4, size)
-                                .Select(c => data.ModuleMatrix[r][c] ? '1' : '0').ToArray())).ToArray();
-                        }
-                }
-                catch (Exception e) { Log.Error(e); }
-                done(rows);
-            });
+            if (string.IsNullOrEmpty(pairCode)) done(null);
+            else Request("pair-matrix", new Dictionary<string, object>(), reply =>
+                done(reply == null ? null : List(reply, "rows").Select(Convert.ToString).ToArray()));
         }
 
         /// <summary>

@@ -1,9 +1,11 @@
 /*
  * Keeps device data on drive D in the hidden folder .ScreenNotice, so bindings survive a system
  * drive that is restored on restart. Select runs before the config is loaded and points
- * AppConfig.DataDir at the folder; Complete runs after and marks the identity as saved and copies
- * the program into the folder so auto start and updates use that copy. Any failing step throws;
- * without drive D storage is simply not active and the default data folder is used.
+ * AppConfig.DataDir at the folder, bringing over the config and state of the default data folder
+ * when it has none yet; Complete runs after and marks the identity as saved and copies the program
+ * beside the folder, where the updater installs, so auto start and updates use that copy. Any
+ * failing step throws; without a ready fixed drive D storage is simply not active and the default
+ * data folder is used.
  */
 using System;
 using System.IO;
@@ -20,22 +22,35 @@ namespace ScreenNotice
         internal static string Drive = @"D:\";
         internal static bool Active { get; private set; }
         /// <summary>
-        /// The program's copy in the data folder once Complete has placed it; null otherwise.
+        /// The program's copy beside the data folder once Complete has placed it; null otherwise.
         /// </summary>
         internal static string InstalledExe { get; private set; }
 
+        /// <summary>
+        /// Uses the drive only when it is a ready fixed disk. A config.json or state.json the
+        /// folder lacks is copied from the default data folder, so a PC that already ran the client
+        /// keeps its identity and bindings.
+        /// </summary>
         internal static void Select()
         {
             if (!Directory.Exists(Drive)) return;
+            var disk = new DriveInfo(Drive);
+            if (disk.DriveType != DriveType.Fixed || !disk.IsReady) return;
             var folder = Directory.CreateDirectory(Path.Combine(Drive, ".ScreenNotice"));
             folder.Attributes |= FileAttributes.Hidden;
+            foreach (string name in new[] { "config.json", "state.json" })
+            {
+                string previous = Path.Combine(AppConfig.DataDir, name), kept = Path.Combine(folder.FullName, name);
+                if (!File.Exists(kept) && File.Exists(previous)) File.Copy(previous, kept);
+            }
             AppConfig.DataDir = folder.FullName;
             Active = true;
         }
 
         /// <summary>
-        /// Writes identity.ready once state.json holds the identity, then copies exePath into
-        /// the folder as 屏幕通知.exe when it is not already running from there.
+        /// Writes identity.ready once state.json holds the identity, then copies exePath beside
+        /// the folder as 屏幕通知.exe, the file AutoUpdater.RunHelper installs over, when it is not
+        /// already running from there.
         /// </summary>
         internal static void Complete(string exePath)
         {
@@ -43,7 +58,7 @@ namespace ScreenNotice
             string marker = Path.Combine(AppConfig.DataDir, "identity.ready");
             if (File.Exists(Path.Combine(AppConfig.DataDir, "state.json")) && !File.Exists(marker))
                 File.WriteAllText(marker, "");
-            string installed = Path.Combine(AppConfig.DataDir, "屏幕通知.exe");
+            string installed = Path.Combine(Path.GetDirectoryName(AppConfig.DataDir), "屏幕通知.exe");
             if (!string.Equals(Path.GetFullPath(exePath), Path.GetFullPath(installed), StringComparison.OrdinalIgnoreCase))
                 File.Copy(exePath, installed, true);
             InstalledExe = installed;

@@ -51,8 +51,11 @@ namespace ScreenNotice
                 object options = Get(synthesizer, "Options");
                 options.GetType().GetProperty("SpeakingRate").SetValue(options, rate);
                 options.GetType().GetProperty("AudioVolume").SetValue(options, volume / 100.0);
-                object operation = Synthesizer.GetMethod("SynthesizeTextToStreamAsync").Invoke(synthesizer, new object[] { text });
-                Type result = operation.GetType().GetInterfaces().First(i => i.IsGenericType && i.Name.StartsWith("IAsyncOperation`")).GetGenericArguments()[0];
+                MethodInfo synthesize = Synthesizer.GetMethod("SynthesizeTextToStreamAsync");
+                object operation = synthesize.Invoke(synthesizer, new object[] { text });
+                // The operation itself is a bare COM object that lists no interfaces; the declared
+                // IAsyncOperation<T> return type names the result.
+                Type result = synthesize.ReturnType.GetGenericArguments()[0];
                 MethodInfo asTask = Bridge.Value.GetType("System.WindowsRuntimeSystemExtensions").GetMethods()
                     .First(m => m.Name == "AsTask" && m.IsGenericMethod && m.GetParameters().Length == 2 &&
                         m.GetParameters()[0].ParameterType.Name.StartsWith("IAsyncOperation`"))

@@ -231,21 +231,26 @@ public class NoticeClientTests
     }
 
     [Fact]
-    public void ScreenshotUploadIsStoredByTheServer()
+    public void ScreenshotAndVoicePreviewReachTheServer()
     {
         AppConfig config;
         using (Server(out config))
         {
             var client = Connected(config);
             client.UploadScreenshot("q1", "data:image/png;base64,AAAA");
-            bool stored = false;
-            for (int i = 0; i < 40 && !stored; i++)
+            // Without a Windows voice to render, the preview's error goes back instead.
+            string preview = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(
+                Post(config, "/admin/preview?voice=xiaoxiao&rate=1.2", ""))["requestId"].ToString();
+            string state = "";
+            for (int i = 0; i < 40 && !(state.Contains("\"requestId\":\"q1\",\"image\":\"data:image/png;base64,AAAA\"") &&
+                state.Contains("\"requestId\":\"" + preview + "\",\"error\":\"试听生成失败")); i++)
             {
                 Thread.Sleep(250);
                 using (var web = new WebClient { Encoding = Encoding.UTF8 })
-                    stored = web.DownloadString(config.ServerUrl + "/admin/state").Contains("\"requestId\":\"q1\",\"image\":\"data:image/png;base64,AAAA\"");
+                    state = web.DownloadString(config.ServerUrl + "/admin/state");
             }
-            Assert.True(stored);
+            Assert.Contains("\"requestId\":\"q1\",\"image\":\"data:image/png;base64,AAAA\"", state);
+            Assert.Contains("\"requestId\":\"" + preview + "\",\"error\":\"试听生成失败", state);
             client.Stop();
         }
     }
@@ -269,6 +274,7 @@ public class NoticeClientTests
         AppConfig config;
         using (Server(out config))
         {
+            Assert.Null(AutoUpdater.Stage(config, true));
             Post(config, "/admin/update?version=0.0.1", "old");
             Assert.Null(AutoUpdater.Stage(config, true));
             Post(config, "/admin/update?version=99.0.0", "not a program");

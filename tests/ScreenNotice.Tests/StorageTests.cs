@@ -17,14 +17,19 @@ public class StorageTests
         Directory.CreateDirectory(drive);
         string exe = Path.Combine(drive, "source.exe");
         File.WriteAllText(exe, "program");
+        // The PC ran the client before with the default data folder: its identity comes along.
+        AppConfig.DataDir = Path.Combine(drive, "default");
+        string id = AppConfig.Load().DeviceId;
         PersistentStorage.Drive = drive;
         PersistentStorage.Select();
         string folder = Path.Combine(drive, ".ScreenNotice");
         Assert.True(PersistentStorage.Active);
         Assert.Equal(folder, AppConfig.DataDir);
-        string id = AppConfig.Load().DeviceId;
+        Assert.Equal(id, AppConfig.Load().DeviceId);
         PersistentStorage.Complete(exe);
         Assert.True(File.Exists(Path.Combine(folder, "identity.ready")));
+        // The copy stands where the updater's helper installs 屏幕通知.exe from .ScreenNotice.
+        Assert.Equal(Path.Combine(drive, "屏幕通知.exe"), PersistentStorage.InstalledExe);
         Assert.Equal("program", File.ReadAllText(PersistentStorage.InstalledExe));
         Assert.Equal(id, AppConfig.Load().DeviceId);
         // Once the identity is marked ready, a lost state.json is an error, not a new device.
