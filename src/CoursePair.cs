@@ -46,8 +46,9 @@ internal sealed partial class CoursePair
           && !DateTime.TryParseExact(t.anchor, "yyyy-MM-dd", CultureInfo.InvariantCulture,
             DateTimeStyles.None, out var ignored)) return false;
         if (t.summer && (string.IsNullOrEmpty(t.from) || string.IsNullOrEmpty(t.to))) return false;
-        // 日历条目和异常日不能是 null，否则生成当天课程时会出现空引用。
-        if (t.events.Any(e => e == null)
+        // 日历条目、考试和异常日不能是 null，考试起止须为 HH:mm，否则生成当天课程时会出错。
+        if (t.events.Any(e => e == null
+            || e.exams != null && e.exams.Any(x => x == null || !TimeOk(x.start) || !TimeOk(x.end)))
           || t.exceptions.Values.Any(e => e == null || e.like > 7 || e.changes == null))
             return false;
         // These carry the previous period's regular and summer end times. Zero-padded HH:mm

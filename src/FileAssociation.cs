@@ -143,9 +143,10 @@ namespace ScreenNotice {
                 if (current != null) return current;
             }
             foreach (string choice in choices) {
-                // Choices are tried in order and the first that resolves wins; a class that fails
-                // falls through to the next entry rather than to an executable lookup.
-                if (choice.Contains(".")) { FileAssociation current = registered(choice); if (current != null) return current; continue; }
+                // Choices are tried in order and the first that resolves wins; a class (dotted or
+                // capitalised, executables are lowercase) that fails falls through to the next
+                // entry rather than to an executable lookup.
+                if (choice.Contains(".") || choice != choice.ToLowerInvariant()) { FileAssociation current = registered(choice); if (current != null) return current; continue; }
                 string executable = locate(choice);
                 if (!string.IsNullOrEmpty(executable)) return new FileAssociation(null, executable);
             }

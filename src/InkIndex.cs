@@ -7,6 +7,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Ink;
 
@@ -162,13 +163,14 @@ namespace ScreenNotice
 
         /// <summary>
         /// Records the document version after the add, so the next Sync keeps this incremental
-        /// entry instead of rebuilding.
+        /// entry instead of rebuilding. The new stroke ranks above all others, even after an
+        /// erase has left gaps or shared ranks.
         /// </summary>
         internal void Append(Stroke s)
         {
             Sync();
             document.Append(s);
-            Add(s, document.Ink.Count - 1);
+            Add(s, order.Count == 0 ? 0 : order.Values.Max() + 1);
             version = document.Version;
         }
 

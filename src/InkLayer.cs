@@ -167,7 +167,7 @@ namespace ScreenNotice {
                 if (l.Points.Count == 0) Lights.RemoveAt(i);
             }
         }
-        internal void ClearLights() { Lights.Clear(); Request(); }
+        internal void ClearLights() { Lights.Clear(); laser?.Points.Clear(); Request(); }
         internal void BeginErase(double diameter) { index.Begin(diameter); }
         internal void Erase(Point p) { index.Queue(p); Request(); }
         /// <summary>

@@ -857,7 +857,7 @@ public partial class NoticeWindow
         {
         if (photo is null) return;
         if (factor == 1) { photo.Reset(); UpdateTools(); }
-        else ChangeView(factor, photo.Center, photo.Center);
+        else ChangeView(photo.View.Zoom * factor, photo.Center, photo.Center);
         }
         /// <summary>
         /// A double tap toggles between the fitted view and 2× zoom at the tapped point.

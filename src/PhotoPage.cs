@@ -255,9 +255,10 @@ namespace ScreenNotice
                 if (AnswerOpen)
                 {
                     // Answers are laid out in document units, so the screen-fixed gap is divided
-                    // by Scale; each strip is drawn at its pixel size from x = 0.
+                    // by Scale; each strip is drawn at its pixel size from x = 0. They lie below
+                    // Region, so the whole window bounds them, not InkArea.
                     var answerTop = Region.Bottom + AnswerGap / Scale;
-                    var visible = InkArea;
+                    var visible = new Rect(Pixel(new Point()), Pixel(new Point(ActualWidth, ActualHeight)));
                     foreach (var image in Answer)
                     {
                         // Strips start in order going down, so once one begins below the visible

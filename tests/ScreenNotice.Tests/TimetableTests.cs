@@ -30,5 +30,9 @@ public class TimetableTests
         Assert.Equal("王", day.Active.Teacher);
         Assert.Equal(2, day.Active.Number);
         Assert.Equal(new[] { 30, -2670 }, pair.BellDeltas(monday, 0, true));
+        // An exam without its end time is refused with the table, not met when the day is shown.
+        var exam = Pair.Replace("]}]}}", "]}],\"events\":[{\"date\":\"2026-12-21\"," +
+            "\"exams\":[{\"start\":\"08:00\",\"name\":\"语文\"}]}]}}");
+        Assert.Throws<System.IO.InvalidDataException>(() => new CoursePair(exam));
     }
 }
