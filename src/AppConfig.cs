@@ -42,7 +42,7 @@ namespace ScreenNotice
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "ScreenNotice");
 
-        public string ServerUrl { get; set; } = "https://notice.example";
+        public string ServerUrl { get; set; } = PublicOrigin;
         public string DeviceName { get; set; } = "";
         public string DeviceKey { get; set; } = "";
         public int Volume { get; set; } = 100;
@@ -168,8 +168,7 @@ namespace ScreenNotice
                     // Requiring outer braces rejects a length that points into arbitrary program
                     // bytes.
                     if (!json.StartsWith("{") || !json.EndsWith("}")) return false;
-                    var ser = new JavaScriptSerializer();
-                    var cfg = ser.Deserialize<AppConfig>(json);
+                    var cfg = new JavaScriptSerializer().Deserialize<AppConfig>(json);
                     if (cfg == null) return false;
                     embedded = cfg;
                     baseLength = jsonStart;
@@ -194,8 +193,7 @@ namespace ScreenNotice
             var info = new FileInfo(path);
             if (!info.Exists || info.Length > MaxEmbeddedConfigBytes) return false;
             if ((info.Attributes & FileAttributes.ReparsePoint) != 0) throw new InvalidDataException();
-            var ser = new JavaScriptSerializer();
-            var cfg = ser.Deserialize<AppConfig>(File.ReadAllText(path, System.Text.Encoding.UTF8));
+            var cfg = new JavaScriptSerializer().Deserialize<AppConfig>(File.ReadAllText(path, System.Text.Encoding.UTF8));
             return cfg != null && cfg.SetupOnly;
         }
 
@@ -294,8 +292,8 @@ namespace ScreenNotice
                 if (!string.IsNullOrEmpty(embeddedUrl))
                 {
                     string normalizedEmbedded = NormalizeUrl(embeddedUrl);
-                    string embeddedValue = (embedded.DeviceKey ?? "").Trim();
-                    string embeddedSignature = normalizedEmbedded + "|" + embeddedValue;
+                    string embeddedDeviceKey = (embedded.DeviceKey ?? "").Trim();
+                    string embeddedSignature = normalizedEmbedded + "|" + embeddedDeviceKey;
                     if (missingConfig)
                     {
                         // With no config file at all, the whole appended object becomes the
@@ -310,7 +308,7 @@ namespace ScreenNotice
                         // settings stay.
                         c = c ?? new AppConfig();
                         c.ServerUrl = normalizedEmbedded;
-                        c.DeviceKey = embeddedValue;
+                        c.DeviceKey = embeddedDeviceKey;
                         needSave = true;
                         embeddedKey = embeddedSignature;
                     }
@@ -434,12 +432,12 @@ namespace ScreenNotice
         /// </summary>
         public bool IsInQuietHours(DateTime now)
         {
-            int a, b;
-            if (!TryParseMinutes(this.QuietStart, out a) || !TryParseMinutes(this.QuietEnd, out b)) return false;
-            if (a == b) return false;
-            int now_m = now.Hour * 60 + now.Minute;
-            if (a < b) return now_m >= a && now_m < b;
-            return now_m >= a || now_m < b;
+            int start, end;
+            if (!TryParseMinutes(this.QuietStart, out start) || !TryParseMinutes(this.QuietEnd, out end)) return false;
+            if (start == end) return false;
+            int minute = now.Hour * 60 + now.Minute;
+            if (start < end) return minute >= start && minute < end;
+            return minute >= start || minute < end;
         }
 
         /// <summary>

@@ -85,19 +85,19 @@ namespace ScreenNotice {
         static byte[] BuildDingDong(int volume) {
             const int RATE = 22050;
             const double FADE = 0.008;
-            var toneDuration = TimeSpan.FromSeconds(0.34).TotalSeconds;
+            const double TONE = 0.34;
             int count = (int)(RATE * 0.65);
             var samples = new short[count];
             for (int i = 0; i < count; i++) {
                 double t = i / (double)RATE, value = 0;
-                if (t < toneDuration) {
+                if (t < TONE) {
                     double decay = Math.Min(1, t / FADE) * Math.Exp(-t * 9);
                     value += decay * (Math.Sin(2 * Math.PI * 659.25 * t) + 0.18 * Math.Sin(2 * Math.PI * 1318.5 * t));
                 }
-                double s2 = t - 0.18;
-                if (s2 >= 0) {
-                    double decay = Math.Min(1, s2 / FADE) * Math.Exp(-s2 * 6.5);
-                    value += decay * (Math.Sin(2 * Math.PI * 523.25 * s2) + 0.16 * Math.Sin(2 * Math.PI * 1046.5 * s2));
+                double t2 = t - 0.18;
+                if (t2 >= 0) {
+                    double decay = Math.Min(1, t2 / FADE) * Math.Exp(-t2 * 6.5);
+                    value += decay * (Math.Sin(2 * Math.PI * 523.25 * t2) + 0.16 * Math.Sin(2 * Math.PI * 1046.5 * t2));
                 }
                 // Peak amplitude is 11,500 times volume/100, and the summed value is clamped to
                 // ±32767 before conversion.

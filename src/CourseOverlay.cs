@@ -884,7 +884,7 @@ namespace ScreenNotice
                 }
                 catch (Exception) { MessageBox.Show(settings, "无法读取，请检查文件包含两个班级和完整的上课时间。", "班级课表"); }
             };
-            var names = new TextBox
+            var apps = new TextBox
             {
                 Text = prefs.Apps, Padding = new Thickness(6), MaxLength = 500, Margin = new Thickness(0, 6, 0, 0)
             };
@@ -894,12 +894,12 @@ namespace ScreenNotice
                 Text = "已包含 PowerPoint、WPS 演示、希沃白板和授课助手。可追加程序名，用逗号隔开。",
                 TextWrapping = TextWrapping.Wrap, FontSize = 12, Foreground = Brushes.DimGray
             });
-            appList.Children.Add(names);
+            appList.Children.Add(apps);
             advanced.Children.Add(new Expander { Header = "自动隐藏应用", Content = appList, Margin = new Thickness(0, 7, 0, 7) });
             DockPanel bottom = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
-            var web = new Button { Content = "编辑云端课表", Padding = new Thickness(14, 7, 14, 7), Background = Brushes.White, BorderBrush = Brushes.LightGray };
-            web.Click += (s, e) => OpenEditor();
-            bottom.Children.Add(web);
+            var edit = new Button { Content = "编辑云端课表", Padding = new Thickness(14, 7, 14, 7), Background = Brushes.White, BorderBrush = Brushes.LightGray };
+            edit.Click += (s, e) => OpenEditor();
+            bottom.Children.Add(edit);
             var save = new Button
             {
                 Content = "保存", Background = new Media.SolidColorBrush(Media.Color.FromRgb(0, 134, 74)),
@@ -935,7 +935,7 @@ namespace ScreenNotice
                     prefs.Teaching = teaching.IsChecked == true; prefs.Fullscreen = full.IsChecked == true;
                     prefs.QuietOnLesson = quietLessons.IsChecked == true;
                     prefs.QuietOnPresentation = quietApps.IsChecked == true;
-                    prefs.Apps = names.Text; Write(prefFile, prefs);
+                    prefs.Apps = apps.Text; Write(prefFile, prefs);
                     // Clear empties the window list, so Rebuild always creates fresh windows that
                     // pick up new scale, mode and monitor settings.
                     Clear(); Rebuild(); SelectionChanged?.Invoke(); settings.Close();

@@ -54,8 +54,8 @@ internal sealed partial class CoursePair
         // These carry the previous period's regular and summer end times. Zero-padded HH:mm
         // strings sort ordinally in time order, so a period may start exactly at the previous end
         // but not before it: end "08:45" followed by start "08:40" fails.
-        var morning = "";
-        var afternoon = "";
+        var previousEnd = "";
+        var previousSummerEnd = "";
         foreach (var period in t.slots) {
             // Each column needs seven entries, Monday first, matching the weekday index used in
             // SlotsOn.
@@ -63,12 +63,12 @@ internal sealed partial class CoursePair
               || t.alternate && period.even?.Length != 7
               || !TimeOk(period.start) || !TimeOk(period.end)
               || string.CompareOrdinal(period.start, period.end) >= 0
-              || string.CompareOrdinal(morning, period.start) > 0) return false;
+              || string.CompareOrdinal(previousEnd, period.start) > 0) return false;
             if (t.summer && (!TimeOk(period.summerStart) || !TimeOk(period.summerEnd)
               || string.CompareOrdinal(period.summerStart, period.summerEnd) >= 0
-              || string.CompareOrdinal(afternoon, period.summerStart) > 0)) return false;
-            morning = period.end;
-            afternoon = period.summerEnd;
+              || string.CompareOrdinal(previousSummerEnd, period.summerStart) > 0)) return false;
+            previousEnd = period.end;
+            previousSummerEnd = period.summerEnd;
         }
         return true;
     }
@@ -140,7 +140,7 @@ public sealed class CourseTable {
         /// 0.667. A zero or negative length returns 0, avoiding division by zero.
         /// </summary>
         public double Remaining(TimeSpan now) {
-            var start = TimeSpan.ParseExact(Start, @"hh\:mm", null);
+            var start = StartTime;
             var end = EndTime;
             if (end <= start) return 0;
             return Math.Max(0, Math.Min(1, (end - now).TotalSeconds / (end - start).TotalSeconds));

@@ -218,7 +218,7 @@ namespace ScreenNotice
                 var gap = previous != null && (lesson.StartTime - previous.EndTime).TotalMinutes >= day.BreakMinutes;
                 previous = lesson;
                 TextBlock teacher = null;
-                var lide = new StackPanel { Orientation = Orientation.Vertical, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 3) };
+                var cell = new StackPanel { Orientation = Orientation.Vertical, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 0, 0, 3) };
                 var showTeacher = prefs.Teacher && lesson.Teacher.Length > 0;
                 var periodLabel = Label(lesson.PeriodLabel, 11.5, "727A75");
                 periodLabel.TextAlignment = TextAlignment.Center;
@@ -226,7 +226,7 @@ namespace ScreenNotice
                 // Each label is measured at unlimited size so its DesiredSize gives a natural
                 // width before layout runs. For the name, that width is capped by MaxWidth.
                 periodLabel.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
-                lide.Children.Add(periodLabel);
+                cell.Children.Add(periodLabel);
                 var name = Label((lesson.Changed ? "调 · " : "") + lesson.Name, 16, "333333", true);
                 name.TextAlignment = TextAlignment.Center;
                 name.Height = 24;
@@ -241,16 +241,16 @@ namespace ScreenNotice
                     teacher.Measure(new Size(Double.PositiveInfinity, Double.PositiveInfinity));
                     // The extra 6 matches the teacher's left margin.
                     width += Math.Ceiling(teacher.DesiredSize.Width) + 6;
-                    lide.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children = { name, teacher } });
+                    cell.Children.Add(new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center, Children = { name, teacher } });
                 }
-                else lide.Children.Add(name);
+                else cell.Children.Add(name);
                 // The column is as wide as the wider of the name line and the period label, plus
                 // 22 of padding, and at least 72. A 40-wide name with a 30-wide label gives 62,
                 // raised to 72; a 100-wide name gives 122.
                 width = Math.Max(72, Math.Max(width, Math.Ceiling(periodLabel.DesiredSize.Width)) + 22);
                 var separated = gap && lesson != day.Items[0];
                 var bar = new LessonProgress(lesson, day.Now);
-                var stack = new Grid { Children = { lide, bar } };
+                var stack = new Grid { Children = { cell, bar } };
                 // Only the horizontal strip draws a thin divider, placed 8 to the left of the
                 // column. Side mode shows the break as extra top margin instead.
                 if (separated && !side) stack.Children.Add(new Border { Background = Ink("D7DEDA"), Width = 1, Height = 17, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(-8, 0, 0, 0) });
@@ -278,7 +278,7 @@ namespace ScreenNotice
                     periodLabel.Foreground = Ink(active ? "00864A" : passed ? "A3A3A3" : "727A75");
                     if (teacher != null) teacher.Foreground = Ink(passed ? "A3A3A3" : "666666");
                     bar.Visibility = active ? Visibility.Visible : Visibility.Collapsed;
-                };
+                }
                 updateRows.Add(refresh);
                 refresh(day);
                 var column = new Border
@@ -340,7 +340,7 @@ namespace ScreenNotice
             // current opacity.
             if (Content == null) Opacity = prefs.Opacity;
             Content = holder;
-            var transform = ((HwndSource)HwndSource.FromHwnd(Handle)).CompositionTarget.TransformToDevice;
+            var transform = HwndSource.FromHwnd(Handle).CompositionTarget.TransformToDevice;
             // Converts the window corners from device-independent units to device pixels.
             Area = new Rect(transform.Transform(new Point(Left, Top)), transform.Transform(new Point(Left + Width, Top + Height)));
         }

@@ -64,8 +64,8 @@ namespace ScreenNotice
                 case 1001: return "国庆节";
                 case 1213: return "国家公祭日";
             }
-            string festival = SolarTerms.On(date);
-            if (festival == "清明") return "清明节";
+            string term = SolarTerms.On(date);
+            if (term == "清明") return "清明节";
             string lunar = null;
             // Dates outside the lunisolar calendar's supported range get no lunar or new year's
             // eve label.
@@ -104,7 +104,7 @@ namespace ScreenNotice
                 case 601: return "儿童节";
                 case 606: return "全国爱眼日";
                 case 910: return "教师节";
-                default: return festival ?? lunar;
+                default: return term ?? lunar;
             }
         }
     }
