@@ -100,13 +100,13 @@ namespace ScreenNotice {
                         throw new InvalidDataException();
                     IntPtr lib = LoadLibraryEx(path, IntPtr.Zero, 0x800);
                     if (lib == IntPtr.Zero) throw new Win32Exception();
-                    create = load<CreateInk>(lib);
-                    destroy = load<DestroyInk>(lib);
-                    draw = load<DrawInk>(lib);
+                    create = Load<CreateInk>(lib);
+                    destroy = Load<DestroyInk>(lib);
+                    draw = Load<DrawInk>(lib);
                 }
             }
         }
-        private static TDelegate load<TDelegate>(IntPtr lib) where TDelegate : Delegate {
+        private static TDelegate Load<TDelegate>(IntPtr lib) where TDelegate : Delegate {
             // Each export must be named exactly like its delegate type, e.g. CreateInk.
             return Marshal.GetDelegateForFunctionPointer<TDelegate>(GetProcAddress(lib, typeof(TDelegate).Name));
         }

@@ -118,15 +118,15 @@ namespace ScreenNotice
                 busy[index] = false;
                 if (image == null)
                 {
-                    int f = ++attempts[index];
+                    int failures = ++attempts[index];
                     // The delay doubles from 500 ms and is capped at 30 s: failure 1 waits 0.5 s,
                     // failure 6 waits 16 s, and from failure 7 the 32 s figure is cut to 30 s.
-                    due[index] = DateTime.UtcNow.AddMilliseconds(Math.Min(30000, 500 * (1 << Math.Min(6, f - 1))));
-                    if (f == RetryLimit)
+                    due[index] = DateTime.UtcNow.AddMilliseconds(Math.Min(30000, 500 * (1 << Math.Min(6, failures - 1))));
+                    if (failures == RetryLimit)
                     {
                         remaining--;
                     }
-                    if (f == 1)
+                    if (failures == 1)
                     {
                         Log.Info(string.Format("消息 #{0} 第 {1} 页下载失败，自动重试", notice.Id, index + 1));
                     }

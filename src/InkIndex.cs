@@ -17,7 +17,7 @@ namespace ScreenNotice
     {
         private const int Cell = 128;
         private readonly PhotoDocument document;
-        private readonly Dictionary<ValueTuple<int, int>, HashSet<Stroke>> bins = new Dictionary<ValueTuple<int, int>, HashSet<Stroke>>();
+        private readonly Dictionary<(int, int), HashSet<Stroke>> bins = new Dictionary<(int, int), HashSet<Stroke>>();
         /// <summary>
         /// Rank of each stroke in the document's ink, used to return hits in drawing order.
         /// </summary>
@@ -53,13 +53,13 @@ namespace ScreenNotice
             return (r.Width / Cell + 2.0) * (r.Height / Cell + 2.0) > 512;
         }
 
-        private static IEnumerable<ValueTuple<int, int>> Cells(Rect r)
+        private static IEnumerable<(int, int)> Cells(Rect r)
         {
             for (int x = (int)Math.Floor(r.Left / Cell); x <= Math.Floor(r.Right / Cell); x++)
             {
                 for (int y = (int)Math.Floor(r.Top / Cell); y <= Math.Floor(r.Bottom / Cell); y++)
                 {
-                    yield return new ValueTuple<int, int>(x, y);
+                    yield return (x, y);
                 }
             }
         }
@@ -73,7 +73,7 @@ namespace ScreenNotice
                 large.Add(s);
                 return;
             }
-            foreach (ValueTuple<int, int> key in Cells(r))
+            foreach ((int, int) key in Cells(r))
             {
                 HashSet<Stroke> set;
                 if (!bins.TryGetValue(key, out set))
@@ -95,7 +95,7 @@ namespace ScreenNotice
             {
                 return;
             }
-            foreach (ValueTuple<int, int> key in Cells(s.GetBounds()))
+            foreach ((int, int) key in Cells(s.GetBounds()))
             {
                 HashSet<Stroke> set = bins[key];
                 set.Remove(s);
@@ -141,7 +141,7 @@ namespace ScreenNotice
             else
             {
                 hits.UnionWith(large);
-                foreach (ValueTuple<int, int> key in Cells(r))
+                foreach ((int, int) key in Cells(r))
                 {
                     HashSet<Stroke> bin;
                     if (bins.TryGetValue(key, out bin))
@@ -224,11 +224,11 @@ namespace ScreenNotice
                 else
                 {
                     working.Replace(s, pieces);
-                    foreach (Stroke p in pieces)
+                    foreach (Stroke piece in pieces)
                     {
                         // Pieces take the original stroke's rank, so they stay in its place in the
                         // drawing order.
-                        Add(p, rank);
+                        Add(piece, rank);
                     }
                 }
             }

@@ -178,9 +178,8 @@ namespace ScreenNotice {
         internal void Sample(Stroke stroke, bool light) {
             StylusPointCollection points = stroke.StylusPoints;
             Point tip = points[points.Count - 1].ToPoint();
-            double width = stroke.DrawingAttributes.Width;
             if (light) {
-                if (laser == null) laser = new Light { Width = width };
+                if (laser == null) laser = new Light { Width = stroke.DrawingAttributes.Width };
                 // An empty queue means the trail is new or Expire already removed it from Lights,
                 // so adding it here never lists it twice.
                 if (laser.Points.Count == 0) Lights.Add(laser);
@@ -366,17 +365,17 @@ namespace ScreenNotice {
             region.Inflate(attrs.Width, attrs.Width);
             // A single-point stroke starts at index 0, giving one zero-length segment drawn as a
             // dot.
-            for (int index = points.Count == 1 ? 0 : 1; index < points.Count; index++) {
-                // index % 64 == 1 is the first segment of run k = index / 64; skipping sets index
-                // and last to point 64k + 64, so the loop resumes at 64k + 65, e.g. 65 jumps to
-                // 128 and resumes at 129.
-                if (index % Block == 1 && index / Block < boxes.Count &&
-                    !region.IntersectsWith(boxes[index / Block])) {
-                    index += Block - 1;
-                    last = points[index].ToPoint();
+            for (int i = points.Count == 1 ? 0 : 1; i < points.Count; i++) {
+                // i % 64 == 1 is the first segment of run k = i / 64; skipping sets i and last to
+                // point 64k + 64, so the loop resumes at 64k + 65, e.g. 65 jumps to 128 and
+                // resumes at 129.
+                if (i % Block == 1 && i / Block < boxes.Count &&
+                    !region.IntersectsWith(boxes[i / Block])) {
+                    i += Block - 1;
+                    last = points[i].ToPoint();
                     continue;
                 }
-                StylusPoint sp = points[index];
+                StylusPoint sp = points[i];
                 Point end = sp.ToPoint();
                 // Path endpoints are round caps. Coordinate endpoints also join every segment,
                 // which is what stylus points are and what InkCanvas displays until commit.
@@ -562,7 +561,7 @@ namespace ScreenNotice {
         /// Pen for the segment ending at point i: base width × (0.5 + PressureFactor), so 0.5
         /// reuses the base pen and 1.0 gives 1.5 times its width.
         /// </summary>
-        Pen WidthAt(int i) {
+        Pen PenAt(int i) {
             if (stroke.DrawingAttributes.IgnorePressure) return pen;
             float factor = stroke.StylusPoints[i].PressureFactor;
             if (factor == 0.5f) return pen;
@@ -581,7 +580,7 @@ namespace ScreenNotice {
         void Draw(DrawingContext dc, int from, int end) {
             StylusPointCollection points = stroke.StylusPoints;
             for (int i = from + 1; i <= end; i++)
-                dc.DrawLine(WidthAt(i), points[i - 1].ToPoint(), points[i].ToPoint());
+                dc.DrawLine(PenAt(i), points[i - 1].ToPoint(), points[i].ToPoint());
         }
         /// <summary>
         /// The clip is pushed after the page transform, so it applies in page coordinates.
@@ -608,10 +607,10 @@ namespace ScreenNotice {
             Point last = points[count].ToPoint();
             // A single point has no segment, so it is shown as a dot of its pressure width.
             if (count == 0) {
-                double halfWidth = WidthAt(0).Thickness / 2;
+                double halfWidth = PenAt(0).Thickness / 2;
                 dc.DrawEllipse(pen.Brush, null, last, halfWidth, halfWidth);
             }
-            if (tip != null) dc.DrawLine(WidthAt(count), last, tip.Value);
+            if (tip != null) dc.DrawLine(PenAt(count), last, tip.Value);
             // The two pops undo the clip, then the transform.
             dc.Pop();
             dc.Pop();

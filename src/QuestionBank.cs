@@ -103,8 +103,7 @@ namespace ScreenNotice
                         response.ContentLength > 33554432)
                         throw new InvalidDataException();
                     int count;
-                    string header = response.Headers["X-Paper-Count"];
-                    if (int.TryParse(header, out count))
+                    if (int.TryParse(response.Headers["X-Paper-Count"], out count))
                     {
                         feed.Read(reader, count);
                         feed.Finish(false);
@@ -244,8 +243,7 @@ namespace ScreenNotice
         {
             try
             {
-                var settings = new JavaScriptSerializer();
-                var values = settings.Deserialize<Dictionary<string, string>>(
+                var values = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(
                     File.ReadAllText(Config));
                 string root = values["root"];
                 var start = new ProcessStartInfo
