@@ -204,12 +204,12 @@ namespace ScreenNotice {
         // Downloads and verifies only the candidate. It never touches the running file.
         internal static Package Stage(AppConfig config, bool manual) {
             var serializer = new JavaScriptSerializer();
-            var version = serializer.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Get(config, "version", 65536)));
-            object modeFiles;
+            var metadata = serializer.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Get(config, "version", 65536)));
+            object styleValue;
             // An optional "questionStyle" object is re-serialized and written only when its text
             // differs, capped at 4096 bytes.
-            if (version.TryGetValue("questionStyle", out modeFiles)) {
-                var questionStyle = modeFiles as Dictionary<string, object>;
+            if (metadata.TryGetValue("questionStyle", out styleValue)) {
+                var questionStyle = styleValue as Dictionary<string, object>;
                 if (questionStyle != null) {
                     string json = serializer.Serialize(questionStyle);
                     Directory.CreateDirectory(AppConfig.DataDir);
@@ -218,12 +218,12 @@ namespace ScreenNotice {
                 }
             }
             Version v; object n, s; string sha; int size;
-            if (!version.TryGetValue("version", out n) || !Version.TryParse(Convert.ToString(n), out v) || v.Build < 0 || v <= Assembly.GetExecutingAssembly().GetName().Version) return null;
-            if (v.Revision != -1 || v.ToString(3) != Convert.ToString(n) || !version.TryGetValue("size", out s) || !int.TryParse(Convert.ToString(s), out size) || size <= 0 || size > 20 * 1024 * 1024)
+            if (!metadata.TryGetValue("version", out n) || !Version.TryParse(Convert.ToString(n), out v) || v.Build < 0 || v <= Assembly.GetExecutingAssembly().GetName().Version) return null;
+            if (v.Revision != -1 || v.ToString(3) != Convert.ToString(n) || !metadata.TryGetValue("size", out s) || !int.TryParse(Convert.ToString(s), out size) || size <= 0 || size > 20 * 1024 * 1024)
                 throw new InvalidDataException();
             // A missing "sha256" key throws from the indexer, and the value must be exactly 64 hex
             // digits.
-            sha = Convert.ToString(version["sha256"]).ToLowerInvariant();
+            sha = Convert.ToString(metadata["sha256"]).ToLowerInvariant();
             if (sha.Length != 64 || !Regex.IsMatch(sha, "^[a-f0-9]+$")) throw new InvalidDataException();
             var cacheDir = Directory.CreateDirectory(Path.GetDirectoryName(CachePath));
             if ((cacheDir.Attributes & FileAttributes.Hidden) == 0) cacheDir.Attributes |= FileAttributes.Hidden;

@@ -109,8 +109,8 @@ namespace ScreenNotice {
         /// <summary>
         /// Any other key throws, so Resolve supports only these nine lowercase keys.
         /// </summary>
-        private static string[] Choices(string @extension) {
-            switch (@extension) {
+        private static string[] Choices(string extension) {
+            switch (extension) {
                 case "https": return new[] { "msedge", "chrome", "firefox" };
                 case ".doc": return new[] { "WPS.Doc.6", "wps", "Word.Document.8", "winword" };
                 case ".docx": return new[] { "WPS.Docx.6", "wps", "Word.Document.12", "winword" };
@@ -129,15 +129,15 @@ namespace ScreenNotice {
             exe = executable;
         }
 
-        internal static FileAssociation Resolve(string @extension, bool useDefault = true) {
-            string open = @extension.ToLowerInvariant();
+        internal static FileAssociation Resolve(string extension, bool useDefault = true) {
+            string type = extension.ToLowerInvariant();
             // With useDefault false the current default is skipped and only the fixed list is
             // tried.
-            return Choose(open, useDefault ? Query(open, 20) : null, Registered, AppPath);
+            return Choose(type, useDefault ? Query(type, 20) : null, Registered, AppPath);
         }
-        private static FileAssociation Choose(string @extension, string preferred, Func<string, FileAssociation> registered, Func<string, string> locate) {
+        private static FileAssociation Choose(string extension, string preferred, Func<string, FileAssociation> registered, Func<string, string> locate) {
             // Called first, so an unsupported extension throws even when a default handler exists.
-            string[] choices = Choices(@extension);
+            string[] choices = Choices(extension);
             if (!string.IsNullOrEmpty(preferred)) {
                 FileAssociation current = registered(preferred);
                 if (current != null) return current;

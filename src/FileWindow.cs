@@ -105,13 +105,13 @@ namespace ScreenNotice
                 GetWindowThreadProcessId(w, out pid);
                 GetWindowText(w, caption, caption.Capacity);
                 string title = caption.ToString();
-                string opening;
-                bool isNew = !before.TryGetValue(w, out opening);
+                string earlierTitle;
+                bool isNew = !before.TryGetValue(w, out earlierTitle);
                 bool named = Matches(title, file);
-                bool named2 = named || Matches(title, stem);
+                bool namedOrStem = named || Matches(title, stem);
                 // For files, a window must name the file or its stem, or else be new and belong to
                 // the launched process; a launched pid of 0 rules out the second route.
-                if (!browser && !named2 && (!isNew || pid != launched || launched == 0))
+                if (!browser && !namedOrStem && (!isNew || pid != launched || launched == 0))
                 {
                     return true;
                 }
@@ -121,25 +121,25 @@ namespace ScreenNotice
                     using (Process p = Process.GetProcessById(pid)) { name = p.ProcessName.ToLowerInvariant(); }
                 }
                 catch { return true; }
-                bool ownWindow = !browser && ext != ".mp4"
+                bool wpsWindow = !browser && ext != ".mp4"
                     && (name == "wps" || name == "wpspdf" || name == "et" || name == "wpp");
                 // The owning process must be the launched one, the handler, one of the names above
                 // (except for .mp4), or Acrobat/Reader for a PDF.
                 if (pid != launched && !name.Equals(handler, StringComparison.OrdinalIgnoreCase)
-                    && !ownWindow && !(ext == ".pdf" && (name == "acrord32" || name == "acrobat")))
+                    && !wpsWindow && !(ext == ".pdf" && (name == "acrord32" || name == "acrobat")))
                 {
                     return true;
                 }
                 // Example: a new window from the launched pid whose title shows only the stem
                 // scores 4+2+1=7; the full file name would give 8+2+1=11.
-                int s = (named ? 8 : named2 ? 4 : 0) + (isNew ? 2 : 0) + (pid == launched ? 1 : 0);
+                int s = (named ? 8 : namedOrStem ? 4 : 0) + (isNew ? 2 : 0) + (pid == launched ? 1 : 0);
                 if (browser)
                 {
                     // Browser score: 8 for a window that is new, 6 for one whose title changed
                     // since the snapshot, and otherwise 0, which is kept only once allowSingle is
                     // set. The foreground window gets 2 more, and every kept window gets 1, so the
                     // score is at least 1.
-                    s = isNew ? 8 : opening != title ? 6 : 0;
+                    s = isNew ? 8 : earlierTitle != title ? 6 : 0;
                     if (s == 0 && !allowSingle)
                     {
                         return true;

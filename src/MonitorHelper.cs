@@ -6,7 +6,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows;
-using RectOld = System.Drawing.Rectangle;
 using Rect = System.Windows.Rect;
 using Screen = System.Windows.Forms.Screen;
 using Window = System.Windows.Window;
@@ -44,7 +43,7 @@ namespace ScreenNotice
         }
 
         /// <summary>将 WinForms bounds 从 GDI 像素转为 WPF 设备无关单位。</summary>
-        public static Rect ToDipRect(Window win, RectOld pxRect)
+        public static Rect ToDipRect(Window win, Rectangle pxRect)
         {
             var src = System.Windows.PresentationSource.FromVisual(win);
             // A presented window supplies its own device-to-DIP transform, which follows that

@@ -114,11 +114,11 @@ namespace ScreenNotice {
         /// replaced; share mode 0 holds it exclusively while writing.
         /// </summary>
         static void Mark(string path) {
-            using (SafeFileHandle stream = CreateFile(path + ":Zone.Identifier", 0x40000000u, 0, IntPtr.Zero, 2, 0, IntPtr.Zero)) {
-                if (stream.IsInvalid) throw new IOException("无法设置文件来源");
-                using (FileStream file = new FileStream(stream, FileAccess.Write)) {
+            using (SafeFileHandle handle = CreateFile(path + ":Zone.Identifier", 0x40000000u, 0, IntPtr.Zero, 2, 0, IntPtr.Zero)) {
+                if (handle.IsInvalid) throw new IOException("无法设置文件来源");
+                using (FileStream stream = new FileStream(handle, FileAccess.Write)) {
                     byte[] data = Encoding.ASCII.GetBytes("[ZoneTransfer]\r\nZoneId=3\r\n");
-                    file.Write(data, 0, data.Length);
+                    stream.Write(data, 0, data.Length);
                 }
             }
         }

@@ -95,11 +95,11 @@ namespace ScreenNotice
         /// </summary>
         internal static bool Accepts(string current, string candidate)
         {
-            var currentValid = Verify(current);
-            var candidateValid = Verify(candidate);
-            if (currentValid == unchecked((int)0x800B0100))
-                return candidateValid == unchecked((int)0x800B0100) || candidateValid == 0;
-            if (currentValid != 0 || candidateValid != 0) return false;
+            var currentStatus = Verify(current);
+            var candidateStatus = Verify(candidate);
+            if (currentStatus == unchecked((int)0x800B0100))
+                return candidateStatus == unchecked((int)0x800B0100) || candidateStatus == 0;
+            if (currentStatus != 0 || candidateStatus != 0) return false;
             using (var oldCertificate = X509Certificate.CreateFromSignedFile(current))
             using (var newCertificate = X509Certificate.CreateFromSignedFile(candidate))
                 return oldCertificate.GetKeyAlgorithm() == newCertificate.GetKeyAlgorithm() &&

@@ -55,11 +55,11 @@ namespace ScreenNotice
                 object operation = synthesize.Invoke(synthesizer, new object[] { text });
                 // The operation itself is a bare COM object that lists no interfaces; the declared
                 // IAsyncOperation<T> return type names the result.
-                Type result = synthesize.ReturnType.GetGenericArguments()[0];
+                Type resultType = synthesize.ReturnType.GetGenericArguments()[0];
                 MethodInfo asTask = Bridge.Value.GetType("System.WindowsRuntimeSystemExtensions").GetMethods()
                     .First(m => m.Name == "AsTask" && m.IsGenericMethod && m.GetParameters().Length == 2 &&
                         m.GetParameters()[0].ParameterType.Name.StartsWith("IAsyncOperation`"))
-                    .MakeGenericMethod(result);
+                    .MakeGenericMethod(resultType);
                 var task = (Task)asTask.Invoke(null, new[] { operation, token });
                 await task.ConfigureAwait(false);
                 object stream = task.GetType().GetProperty("Result").GetValue(task);
