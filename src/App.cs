@@ -340,10 +340,9 @@ namespace ScreenNotice
             _client.Recalled += id => Ui(() => Recall(id));
             // Commands are checked against the client that received them, so a command from a
             // replaced client is ignored.
-            NoticeClient connectedClient = _client;
             _client.CommandReceived += cmd => Ui(() =>
             {
-                if (_exiting || connectedClient != _client) return;
+                if (_exiting || source != _client) return;
                 bool ok = false;
                 // The finally block sends the command result even when the handler throws. The
                 // exception still propagates and is logged by the dispatcher handler, which marks
@@ -480,17 +479,17 @@ namespace ScreenNotice
 
         void SetPairCode(string code)
         {
-            bool codeChanged = _pairCode == code;
-            // oldCodeExpired is true when a previous code existed and the incoming one differs
-            // from it.
-            bool oldCodeExpired = !string.IsNullOrEmpty(_pairCode) && !codeChanged;
+            bool sameCode = _pairCode == code;
+            // codeReplaced is true when a previous code existed and the incoming one differs from
+            // it.
+            bool codeReplaced = !string.IsNullOrEmpty(_pairCode) && !sameCode;
             // 临时连接码在 10 分钟内有效；过期或刷新后重新计算，避免本地旧期限挡住有效码
-            if (!StablePair && (_codeUntil <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() || oldCodeExpired))
+            if (!StablePair && (_codeUntil <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() || codeReplaced))
                 _codeUntil = DateTimeOffset.UtcNow.AddMinutes(10).ToUnixTimeMilliseconds();
             // Binding requests made against an old code are dropped once the code changes.
-            if (oldCodeExpired) CancelBindingRequests();
+            if (codeReplaced) CancelBindingRequests();
             _pairCode = code;
-            if (!codeChanged && _pairWindows.Count > 0)
+            if (!sameCode && _pairWindows.Count > 0)
             {
                 foreach (var w in _pairWindows) w.UpdatePairCode(code);
                 RefreshScan();
@@ -535,7 +534,7 @@ namespace ScreenNotice
         /// True only when _codeUntil holds this exact value. In that case SetPairCode does not
         /// impose its ten-minute local deadline.
         /// </summary>
-        bool StablePair { get { return _codeUntil == 9007199254740991L; } }
+        bool StablePair { get { return _codeUntil == NoticeClient.StableUntil; } }
 
         void ConfirmRefreshCode()
         {
@@ -1158,10 +1157,10 @@ namespace ScreenNotice
             timer.Tick += (s, e) =>
             {
                 SyncClassroom();
-                int now = System.Windows.Forms.Screen.AllScreens.Length;
-                if (screens != now)
+                int count = System.Windows.Forms.Screen.AllScreens.Length;
+                if (screens != count)
                 {
-                    screens = now;
+                    screens = count;
                     ReportActivity();
                 }
                 // At its deadline the code is cleared locally and in the open windows, even if the
@@ -1445,9 +1444,9 @@ namespace ScreenNotice
         /// </summary>
         void SyncClassroom()
         {
-            bool now = _courses?.AutoQuiet(DateTime.Now) ?? false;
-            if (now == autoQuiet) return;
-            autoQuiet = now;
+            bool quiet = _courses?.AutoQuiet(DateTime.Now) ?? false;
+            if (quiet == autoQuiet) return;
+            autoQuiet = quiet;
             skipQuiet = false;
             ApplyClassroom();
         }
@@ -1624,11 +1623,11 @@ namespace ScreenNotice
         {
             get
             {
-                string user;
-                using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) user = "v2|" + identity.User.Value + "|" + _config.ServerUrl.TrimEnd('/') + "|" + _config.DeviceId;
+                string key;
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) key = "v2|" + identity.User.Value + "|" + _config.ServerUrl.TrimEnd('/') + "|" + _config.DeviceId;
                 using (SHA256 hash = SHA256.Create())
                 {
-                    string id = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(user))).Replace("-", "");
+                    string id = BitConverter.ToString(hash.ComputeHash(Encoding.UTF8.GetBytes(key))).Replace("-", "");
                     return Path.Combine(AppConfig.DataDir, "inspection-" + id + ".consent");
                 }
             }
@@ -1638,7 +1637,7 @@ namespace ScreenNotice
         /// Accepts only 64-character hexadecimal inspector ids; null and any other length are
         /// rejected.
         /// </summary>
-        static bool InspectorId(string id) { return id != null && id.Length == 64 && id.All(Uri.IsHexDigit); }
+        static bool IsInspectorId(string id) { return id != null && id.Length == 64 && id.All(Uri.IsHexDigit); }
 
         /// <summary>
         /// The file name is used as DPAPI entropy, so a consent blob copied to a different path
@@ -1660,7 +1659,7 @@ namespace ScreenNotice
                 if (!file.Exists || file.Length > 1048576 || (file.Attributes & FileAttributes.ReparsePoint) != 0) return grants;
                 byte[] clear = ProtectedData.Unprotect(IO.File.ReadAllBytes(path), ConsentScope(path), DataProtectionScope.CurrentUser);
                 string[] ids = Encoding.ASCII.GetString(clear).Split('\n');
-                return ids.All(InspectorId) ? new System.Collections.Generic.HashSet<string>(ids, StringComparer.Ordinal) : grants;
+                return ids.All(IsInspectorId) ? new System.Collections.Generic.HashSet<string>(ids, StringComparer.Ordinal) : grants;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is CryptographicException) { return grants; }
         }
@@ -1670,7 +1669,7 @@ namespace ScreenNotice
         /// </summary>
         bool InspectionAllowed { get { return ReadGrants(InspectionFile).Count > 0; } }
 
-        bool CanInspect(string admin) { return InspectorId(admin) && ReadGrants(InspectionFile).Contains(admin); }
+        bool CanInspect(string admin) { return IsInspectorId(admin) && ReadGrants(InspectionFile).Contains(admin); }
 
         /// <summary>
         /// Adds a grant and writes the whole set through a temporary file, then reads it back. If
@@ -1678,7 +1677,7 @@ namespace ScreenNotice
         /// </summary>
         void AllowInspection(string admin)
         {
-            if (!InspectorId(admin)) throw new IO.InvalidDataException();
+            if (!IsInspectorId(admin)) throw new IO.InvalidDataException();
             string path = InspectionFile;
             var grants = ReadGrants(path);
             // Returns early if the inspector is already granted, leaving the file untouched.
@@ -1741,7 +1740,7 @@ namespace ScreenNotice
             }
             // Only one consent or binding dialog may be open at a time, and the inspector id and
             // display name must be valid; otherwise the request is refused.
-            if (!Current() || _inspectionDialog != null || _bindingWindow != null || !InspectorId(cmd.Inspector) || string.IsNullOrWhiteSpace(cmd.StrArg2))
+            if (!Current() || _inspectionDialog != null || _bindingWindow != null || !IsInspectorId(cmd.Inspector) || string.IsNullOrWhiteSpace(cmd.StrArg2))
             {
                 client.UploadScreenshotError(request, "接收端暂时无法处理请求");
                 return;
@@ -1788,9 +1787,9 @@ namespace ScreenNotice
         /// </summary>
         async void OpenFiles(Notice n)
         {
-            var tasks = new System.Threading.CancellationTokenSource();
-            n.FileTransfer = tasks;
-            var token = tasks.Token;
+            var transfer = new System.Threading.CancellationTokenSource();
+            n.FileTransfer = transfer;
+            var token = transfer.Token;
             var client = _client;
             string origin = _config.ServerUrl;
             bool opened = false;
@@ -1846,7 +1845,7 @@ namespace ScreenNotice
                     if (!token.IsCancellationRequested && (!ClassroomQuiet || (n.Urgent && CanBreakQuiet))) _queue.Remove(n);
                     if (_currentNotice == null) ShowNext();
                 }
-                tasks.Dispose();
+                transfer.Dispose();
             }
         }
 

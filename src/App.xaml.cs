@@ -196,11 +196,11 @@ namespace ScreenNotice {
                                 if (stream == null) return;
                                 using (System.Drawing.Image image = System.Drawing.Image.FromStream(stream))
                                 {
-                                const int txtrType = 20736;
+                                const int PropertyTagFrameDelay = 20736;
                                 System.Drawing.Imaging.FrameDimension time = System.Drawing.Imaging.FrameDimension.Time;
                                 // This property holds one 4-byte integer per frame, read at offset
                                 // index * 4.
-                                byte[] txtrData = image.GetPropertyItem(txtrType).Value;
+                                byte[] frameDelays = image.GetPropertyItem(PropertyTagFrameDelay).Value;
                                 for (int index = 0; index < image.GetFrameCount(time); index++) {
                                     image.SelectActiveFrame(time, index);
                                     using (var bitmap = new System.Drawing.Bitmap(image))
@@ -212,7 +212,7 @@ namespace ScreenNotice {
                                         // The stored value times 10 gives milliseconds, with a
                                         // floor of 30: a stored 5 gives 50 ms and a stored 0 gives
                                         // 30 ms.
-                                        frames.Add(Tuple.Create<BitmapSource, int>(png, Math.Max(30, BitConverter.ToInt32(txtrData, (index * 4)) * 10)));
+                                        frames.Add(Tuple.Create<BitmapSource, int>(png, Math.Max(30, BitConverter.ToInt32(frameDelays, (index * 4)) * 10)));
                                     }
                                 }
                                 }
@@ -240,10 +240,9 @@ namespace ScreenNotice {
             }
 
             private void Resize(System.Windows.DpiScale dpi) {
-                BitmapSource bitmap = _poster;
                 // A 24-pixel image at scale 1.5 gets width 16, which covers 24 physical pixels.
-                Width = bitmap.PixelWidth / dpi.DpiScaleX;
-                Height = bitmap.PixelHeight / dpi.DpiScaleY;
+                Width = _poster.PixelWidth / dpi.DpiScaleX;
+                Height = _poster.PixelHeight / dpi.DpiScaleY;
             }
         }
     }

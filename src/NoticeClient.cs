@@ -28,7 +28,7 @@ namespace ScreenNotice
         /// <summary>
         /// Code validity the server sends for a code that does not expire.
         /// </summary>
-        const long StableUntil = 9007199254740991L;
+        internal const long StableUntil = 9007199254740991L;
         readonly AppConfig config;
         readonly Speaker speaker;
         readonly ReceiptQueue receipts;
