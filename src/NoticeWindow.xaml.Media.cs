@@ -25,7 +25,7 @@ public partial class NoticeWindow
         private enum Pointer { None, Mouse, Pen, Finger }
         private enum Tool { Move, Pen, Laser, PointEraser }
         private Tool tool;
-        private int paint;
+        private int paintIndex;
         private bool penInUse;
         private PhotoPage? photo;
         /// <summary>
@@ -38,11 +38,11 @@ public partial class NoticeWindow
         /// Time at which the photo tip hides.
         /// </summary>
         private long tipUntil;
-        private readonly Button[] widthButtons = new Button[sizes.Length];
+        private readonly Button[] widthButtons = new Button[widthNames.Length];
         /// <summary>
         /// Indexes into widths and eraserDiameters; both start at the middle size.
         /// </summary>
-        private int thickness = 1;
+        private int widthIndex = 1;
         private int eraserIndex = 1;
         private readonly Brush[] penColors = Array.ConvertAll(paints, Ink);
         private readonly Button[] colorPens = new Button[paints.Length];
@@ -104,7 +104,7 @@ public partial class NoticeWindow
         // Choosing a colour also switches to the pen.
         Button button = Command(paintNames[index] + "色画笔", () =>
         {
-                paint = index; Choose(Tool.Pen);
+                paintIndex = index; Choose(Tool.Pen);
         });
         button.MinWidth = 76; button.Padding = new Thickness(8, 4, 8, 4);
         Canvas icon = new() { Width = 54, Height = 60 };
@@ -124,10 +124,10 @@ public partial class NoticeWindow
         {
         // The same three buttons set the eraser size while erasing and the pen width otherwise;
         // picking a width with no drawing tool active switches to the pen.
-        Button button = Command(sizes[index] + "笔", () =>
+        Button button = Command(widthNames[index] + "笔", () =>
         {
                 if (tool == Tool.PointEraser) eraserIndex = index;
-                else { thickness = index; if (!Drawing) Choose(Tool.Pen); }
+                else { widthIndex = index; if (!Drawing) Choose(Tool.Pen); }
         });
         // Icon dots grow to 10, 20 and 30 units with the index.
         double diameter = 10 + index * 10;
@@ -155,7 +155,7 @@ public partial class NoticeWindow
         moveButton = Command("移动", () => Choose(Tool.Move), "M7 12V5a1.6 1.6 0 0 1 3.2 0v5V3a1.6 1.6 0 0 1 3.2 0v7V4.5a1.6 1.6 0 0 1 3.2 0v6V7a1.6 1.6 0 0 1 3.2 0v7c0 5-3 8-7 8-3 0-5-1-7-4L2 12q-1-3 2-2l3 3Z", "移动 · 双击缩放");
         Divider();
         for (int i = 0; i < paints.Length; i++) AddColorPen(i);
-        Divider(); for (int i = 0; i < sizes.Length; i++) AddWidth(i);
+        Divider(); for (int i = 0; i < widthNames.Length; i++) AddWidth(i);
         Divider();
         laserButton = Command("激光笔", () => Choose(Tool.Laser), "M2 19L11 10L14 13L5 22Z M8 13L11 16 M16 5V1 M19 6L22 3 M20 9H24 M19 12L22 15 M13 6L10 3");
         ((Path)laserButton.Content).Stroke = Ink("DA3027");
@@ -215,9 +215,9 @@ public partial class NoticeWindow
         // Photos reach 144 units into the top and bottom margins, except on question and tall
         // pages. The negative Media margins pull the stage out over the content margins but leave
         // the caption space clear.
-        double yaw = referenced || tallSingle ? 0 : 144;
+        double bleed = referenced || tallSingle ? 0 : 144;
         Thickness spaces = new(ContentGrid.Margin.Left,
-                TeacherSignature.Visibility == Visibility.Visible ? 0 : yaw, captionSpace.Right > 0 ? 0 : ContentGrid.Margin.Right, captionSpace.Bottom > 0 ? 0 : yaw);
+                TeacherSignature.Visibility == Visibility.Visible ? 0 : bleed, captionSpace.Right > 0 ? 0 : ContentGrid.Margin.Right, captionSpace.Bottom > 0 ? 0 : bleed);
         Media.Margin = new Thickness(-spaces.Left, -spaces.Top, captionSpace.Right - spaces.Right,
                 captionSpace.Bottom - spaces.Bottom);
         var loaded = group[0];
@@ -255,13 +255,13 @@ public partial class NoticeWindow
         if (photo is null) return;
         if (photo.AlignTop) SyncScroll();
         Mark(moveButton, tool == Tool.Move);
-        for (int i = 0; i < colorPens.Length; i++) Mark(colorPens[i], tool == Tool.Pen && paint == i);
+        for (int i = 0; i < colorPens.Length; i++) Mark(colorPens[i], tool == Tool.Pen && paintIndex == i);
         bool rubber = tool == Tool.PointEraser;
         for (int i = 0; i < widthButtons.Length; i++)
         {
                 Button button = widthButtons[i];
-                Mark(button, (rubber ? eraserIndex : thickness) == i);
-                string label = rubber ? eraserNames[i] + "号橡皮擦" : sizes[i] + "笔";
+                Mark(button, (rubber ? eraserIndex : widthIndex) == i);
+                string label = rubber ? eraserNames[i] + "号橡皮擦" : widthNames[i] + "笔";
                 button.ToolTip = label; AutomationProperties.SetName(button, label);
         }
         double diameter = eraserDiameters[eraserIndex];
@@ -274,11 +274,11 @@ public partial class NoticeWindow
         Enable(redoButton, photo.Document.CanRedo);
         // Clear stays enabled while only laser traces remain.
         Enable(clearButton, photo.Document.Ink.Count > 0 || photo.Lasers.Count > 0);
-        double nib = widths[thickness];
+        double nib = widths[widthIndex];
         PenPointer.Width = PenPointer.Height = nib;
         Canvas.SetLeft(PenPointer, -nib / 2);
         Canvas.SetTop(PenPointer, -nib / 2);
-        PenPointer.Fill = penColors[paint];
+        PenPointer.Fill = penColors[paintIndex];
         TrackPointer(Mouse.GetPosition(Media));
         }
         /// <summary>
@@ -499,7 +499,7 @@ public partial class NoticeWindow
         /// <summary>
         /// Pen widths and eraser diameters in screen units; Start divides them by the photo scale.
         /// </summary>
-        private static readonly string[] sizes = ["细", "中", "粗"]; private static readonly double[] widths = [3, 7, 14];
+        private static readonly string[] widthNames = ["细", "中", "粗"]; private static readonly double[] widths = [3, 7, 14];
         private static readonly double[] eraserDiameters = [16, 32, 64];
         private static readonly string[] eraserNames = ["小", "中", "大"];
         private static readonly Brush ActiveTool = Ink("E4F8EB"),

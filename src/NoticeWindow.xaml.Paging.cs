@@ -54,7 +54,7 @@ public partial class NoticeWindow
         /// runs.
         /// </summary>
         private Pointer pointer;
-        private Tool action;
+        private Tool gestureTool;
         /// <summary>
         /// Gesture points: down is where the gesture began, previous is the last accepted point,
         /// and firstTap is the first tap of a possible double tap.
@@ -262,9 +262,8 @@ public partial class NoticeWindow
         private string ContentText()
         {
         if (exam) return raw.Contains("\n") ? raw.Substring(raw.IndexOf('\n') + 1) : "";
-        string text = raw;
         if (Notice.Type == "image" && photos.Count == 0) return "图片未能加载\n" + raw;
-        return string.IsNullOrWhiteSpace(text) && photos.Count == 0 ? raw : text;
+        return raw;
         }
         /// <summary>
         /// Lays out the body for the current Sheet size. Timers need nothing here, and videos and
@@ -477,9 +476,9 @@ public partial class NoticeWindow
         {
                 // Tells the picture loader which page is now on screen.
                 Notice.Pictures?.Focus(Page);
-                var photo = spreads[Page % spreads.Count];
-                ShowPhotos(photo);
-                if (photo?[0] is not null && Notice.ImageDisplayed is not null)
+                var spread = spreads[Page % spreads.Count];
+                ShowPhotos(spread);
+                if (spread?[0] is not null && Notice.ImageDisplayed is not null)
                 {
                         // ImageDisplayed is cleared before it is called, so it runs once, on the
                         // first page shown with a loaded picture.
@@ -639,7 +638,7 @@ public partial class NoticeWindow
         private void TrackPointer(System.Windows.Point position)
         {
         bool marking = pointer != Pointer.None;
-        Tool use = marking ? action : tool;
+        Tool use = marking ? gestureTool : tool;
         bool mouse = (marking ? pointer : hover) == Pointer.Mouse;
         bool rubber = use == Tool.PointEraser;
         Media.Cursor = mouse && use == Tool.Move ? Cursors.Hand : Cursors.None;
@@ -777,7 +776,7 @@ public partial class NoticeWindow
                 touch.Handled = true;
                 int id = touch.TouchDevice.Id;
                 System.Windows.Point current = touch.GetTouchPoint(Media).Position;
-                if (pointer == Pointer.Finger && !multi && action != Tool.Move)
+                if (pointer == Pointer.Finger && !multi && gestureTool != Tool.Move)
                 {
                         // Replay the intermediate touch path so fast strokes keep their shape.
                         System.Windows.Input.TouchPointCollection history =
@@ -790,10 +789,10 @@ public partial class NoticeWindow
                                 // nearer the previous point, it is replayed from the end. The
                                 // stroke then runs in path order through previous, the samples and
                                 // the current point.
-                                bool forward = (first - previous).LengthSquared + (last - current).LengthSquared >
+                                bool reversed = (first - previous).LengthSquared + (last - current).LengthSquared >
                                         (last - previous).LengthSquared + (first - current).LengthSquared;
                                 for (int sample = 0; sample < history.Count; sample++)
-                                        FingerMove(id, history[forward ? history.Count - 1 - sample : sample].Position);
+                                        FingerMove(id, history[reversed ? history.Count - 1 - sample : sample].Position);
                         }
                 }
                 FingerMove(id, current);
@@ -844,10 +843,10 @@ public partial class NoticeWindow
         /// </summary>
         private void FingerUp(int id, System.Windows.Point p)
         { if (fingers.Remove(id) && !multi && pointer == Pointer.Finger) End(p); }
-        private void ChangeView(double factor, System.Windows.Point from, System.Windows.Point to)
+        private void ChangeView(double zoom, System.Windows.Point from, System.Windows.Point to)
         {
         if (photo is null) return;
-        photo.Transform(factor, from, to);
+        photo.Transform(zoom, from, to);
         UpdateTools();
         }
         /// <summary>
@@ -877,16 +876,16 @@ public partial class NoticeWindow
         // again.
         if (input == Pointer.Pen && tool != Tool.Move) penInUse = true;
         // A finger arriving while the pen is in use only moves the view.
-        action = input == Pointer.Finger && penInUse ? Tool.Move : tool;
+        gestureTool = input == Pointer.Finger && penInUse ? Tool.Move : tool;
         // The inverted pen end erases while the toolbar is open.
         if ((activePen?.Inverted ?? false) && PhotoBar.Visibility == Visibility.Visible)
-                action = Tool.PointEraser;
+                gestureTool = Tool.PointEraser;
         TrackPointer(p);
-        if (action == Tool.Move || photo is null) return;
+        if (gestureTool == Tool.Move || photo is null) return;
         // Where the page refuses marks, the gesture becomes a pan.
-        if (!photo.CanMark(p)) { action = Tool.Move; return; }
+        if (!photo.CanMark(p)) { gestureTool = Tool.Move; return; }
         var pixel = photo.Pixel(p);
-        if (action == Tool.PointEraser)
+        if (gestureTool == Tool.PointEraser)
         {
                 double nominal = eraserDiameters[eraserIndex];
                 // Screen-space sizes are divided by the photo scale so marks look the same size at
@@ -897,19 +896,19 @@ public partial class NoticeWindow
         }
         else
         {
-                double nominal = widths[thickness];
+                double nominal = widths[widthIndex];
                 double width = Math.Max(.1, Math.Min(1000, nominal / photo.Scale));
                 // Pressure counts only for pen input with the pen tool; laser, mouse and finger
                 // strokes keep a constant width.
                 var attributes = new System.Windows.Ink.DrawingAttributes
                 {
-                Color = action == Tool.Laser ? Colors.Red :
-                        ((System.Windows.Media.SolidColorBrush)Ink(paints[paint])).Color,
-                FitToCurve = false, IgnorePressure = input != Pointer.Pen || action != Tool.Pen,
+                Color = gestureTool == Tool.Laser ? Colors.Red :
+                        ((System.Windows.Media.SolidColorBrush)Ink(paints[paintIndex])).Color,
+                FitToCurve = false, IgnorePressure = input != Pointer.Pen || gestureTool != Tool.Pen,
                 Width = width, Height = width,
                 };
                 trail = new Stroke(new System.Windows.Input.StylusPointCollection { new System.Windows.Input.StylusPoint(pixel.X, pixel.Y, pressure) }, attributes);
-                photo.Layer.Sample(trail, action == Tool.Laser);
+                photo.Layer.Sample(trail, gestureTool == Tool.Laser);
         }
         }
         /// <summary>
@@ -922,7 +921,7 @@ public partial class NoticeWindow
         if (pointer == Pointer.None || photo is null) return;
         Vector moved = p - down;
         dragged |= moved.Length > 7;
-        if (action == Tool.Move)
+        if (gestureTool == Tool.Move)
         {
                 if (!dragged) return;
                 // Keep a one-finger horizontal page swipe available at fit zoom.
@@ -937,12 +936,12 @@ public partial class NoticeWindow
                 {
                         if ((previous - p).LengthSquared < (ending ? .000001 : .04)) return;
                         var pixel = photo.Pixel(p);
-                        System.Windows.Input.StylusPointCollection stroke = trail.StylusPoints;
+                        System.Windows.Input.StylusPointCollection points = trail.StylusPoints;
                         // Average adjacent native samples without adding a frame of lag.
-                        if (!trail.DrawingAttributes.IgnorePressure && stroke.Count > 1 && !ending)
-                                pressure = stroke[stroke.Count - 1].PressureFactor * .25f + pressure * .75f;
-                        stroke.Add(new System.Windows.Input.StylusPoint(pixel.X, pixel.Y, pressure));
-                        photo.Layer.Sample(trail, action == Tool.Laser);
+                        if (!trail.DrawingAttributes.IgnorePressure && points.Count > 1 && !ending)
+                                pressure = points[points.Count - 1].PressureFactor * .25f + pressure * .75f;
+                        points.Add(new System.Windows.Input.StylusPoint(pixel.X, pixel.Y, pressure));
+                        photo.Layer.Sample(trail, gestureTool == Tool.Laser);
                 }
                 else
                 {
@@ -962,7 +961,7 @@ public partial class NoticeWindow
         {
         Pointer input = pointer;
         if (photo is null) { CancelMark(); return; }
-        if (action != Tool.Move)
+        if (gestureTool != Tool.Move)
         {
                 ending = true;
                 // ending lets the last point through Move's spacing filter, and is reset even if
@@ -975,7 +974,7 @@ public partial class NoticeWindow
         trail = null; pointer = Pointer.None;
         if (input == Pointer.Finger) InkPointer.Visibility = Visibility.Hidden;
         UpdateTools();
-        if (action != Tool.Move || tool != Tool.Move) return;
+        if (gestureTool != Tool.Move || tool != Tool.Move) return;
         if (IsVideo && !dragged && moved.Length < 10) { ToggleVideoBar(); return; }
         if (dragged) tapTime = 0;
         // At fit zoom, a finger swipe turns the page when it travels over 100 units sideways and
@@ -1005,7 +1004,7 @@ public partial class NoticeWindow
         /// </summary>
         private void CancelMark()
         {
-        if (pointer != Pointer.None && action != Tool.Move) photo?.Layer.Finish(false);
+        if (pointer != Pointer.None && gestureTool != Tool.Move) photo?.Layer.Finish(false);
         if (pointer != Pointer.None) InkPointer.Visibility = Visibility.Hidden;
         pointer = Pointer.None; trail = null;
         }

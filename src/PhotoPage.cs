@@ -176,14 +176,14 @@ namespace ScreenNotice
         }
 
         /// <summary>
-        /// factor is the new absolute zoom, clamped to 0.25..8, not a multiplier. The document
+        /// zoom is the new absolute zoom, clamped to 0.25..8, not a multiplier. The document
         /// point under `from` is found first, then the offset is adjusted so that the point lands
         /// at `to`.
         /// </summary>
-        internal void Transform(double factor, Point from, Point to)
+        internal void Transform(double zoom, Point from, Point to)
         {
             var image = Pixel(from);
-            View.Zoom = Math.Min(8, Math.Max(0.25, factor));
+            View.Zoom = Math.Min(8, Math.Max(0.25, zoom));
             View.Offset += to - (Origin + (Vector)image * Scale);
             Clamp();
             InvalidateVisual();
