@@ -396,17 +396,17 @@ namespace ScreenNotice
             _monAllItem = new TrayMenu.Item("全部屏幕同步显示", "\uE8A9", (s, a) => SetMonitor("all"));
             menuMonitor.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _monPrimaryItem, _monSecondaryItem, _monAllItem });
             SyncMonitorChecks();
-            var devSettings = new TrayMenu.Item("设置", "\uE713");
+            var settingsMenu = new TrayMenu.Item("设置", "\uE713");
             var refresh = new TrayMenu.Item("刷新连接码", "\uE72C", (s, a) => ConfirmRefreshCode());
             var checkUpdate = new TrayMenu.Item("检查更新", "\uE777", (s, a) => RunAutoUpdate(true));
             var separator = new System.Windows.Forms.ToolStripSeparator();
             var operationsItem = OperationsItem();
             var revokeInspection = new TrayMenu.Item("撤销屏幕巡检授权", "\uE72E", (s, e) => RevokeInspection());
-            devSettings.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _autoStartItem, menuMonitor, new TrayMenu.Item("课表设置", "\uE787", (s, e) => _courses.Settings()), separator, refresh, checkUpdate, operationsItem, revokeInspection, _clearBindingsItem });
+            settingsMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] { _autoStartItem, menuMonitor, new TrayMenu.Item("课表设置", "\uE787", (s, e) => _courses.Settings()), separator, refresh, checkUpdate, operationsItem, revokeInspection, _clearBindingsItem });
             // Re-evaluated on each opening: the health setting is re-read from disk, consent is
             // re-read from the consent file, and the screen chooser appears only when more than
             // one screen exists.
-            devSettings.DropDownOpening += (s, a) =>
+            settingsMenu.DropDownOpening += (s, a) =>
             {
                 operationsItem.Checked = NoticeClient.HealthOn(OperationsPath);
                 revokeInspection.Available = InspectionAllowed;
@@ -435,7 +435,7 @@ namespace ScreenNotice
             menu.Items.Add(classCourses);
             menu.Items.Add(ClassroomTimerMenu());
             menu.Items.Add(new TrayMenu.Item("校准铃声", "\uE823", (s, e) => CalibrateBell()));
-            menu.Items.Add(devSettings);
+            menu.Items.Add(settingsMenu);
             menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
             menu.Items.Add(new TrayMenu.Item("退出", "\uE7E8", (s, a) => Shutdown()));
             TrayMenu.Style(menu);
